@@ -85,14 +85,14 @@ namespace TMVFANMP {
         /// on with HID pads.
         /// </summary>
         [DllImport("xinput1_4.dll")]
-        static extern int XInputGetState(int index, out XState state);
+        internal static extern int XInputGetState(int index, out XState state);
 
         /// <summary>
         /// The field order must match XINPUT_STATE (packet number, then the gamepad block), because
         /// the struct is filled in place by the native call.
         /// </summary>
         [StructLayout(LayoutKind.Sequential)]
-        struct XState {
+        internal struct XState {
             public uint Packet;
             public ushort Buttons;
             public byte LT, RT;

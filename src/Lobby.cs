@@ -707,7 +707,7 @@ namespace TMVFANMP {
                         return;
 
                 // what each game plays on: two keyboards, two controllers (each told its slot), or one of each
-                var P1AS = "", P2AS = "";
+                string P1AS = "", P2AS = "";
                 // Two keyboards get kb1/kb2. Two controllers each get a slot (player 1 = 0, player
                 // 2 = 1) plus the other player's kind. With one of each, no slot is sent.
                 if (!p1pad && !p2pad) { P1AS = kb1; P2AS = kb2; }

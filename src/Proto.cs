@@ -177,6 +177,13 @@ namespace TMVFANMP
         }
     }
 
+    // PlayerState.Flags, on the wire as one byte.
+    [Flags]
+    public enum PF : byte
+    {
+        HasCar = 1
+    }
+
     // One player's state for snapshot distribution.
     public struct PlayerState
     {
