@@ -233,7 +233,7 @@ namespace TMVFANMP {
             tick.Start();
             // The presence connection is closed with the window. The 3 s timer only pushes updates
             // until then.
-            FormClosed += (s, e) => discord.Dispose();
+            FormClosed += (s, e) => { tick.Stop(); discord.Dispose(); };
 
             Shown += (s, e) => {
                 UpdateDiscord();

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
@@ -39,30 +40,31 @@ namespace TMVFANMP.Tests {
         }
 
         // One UI thread for every test: Mono's Windows Forms keeps to the thread it started on.
-        static readonly Lazy<Control> ui = new Lazy<Control>(() => {
-            Control c = null;
-            var ready = new ManualResetEventSlim();
-            var t = new Thread(() => { c = new Control(); c.CreateControl(); ready.Set(); Application.Run(); }) { IsBackground = true };
+        static readonly BlockingCollection<Action> work = new BlockingCollection<Action>();
+        static readonly Lazy<Thread> ui = new Lazy<Thread>(() => {
+            var t = new Thread(() => { foreach (var a in work.GetConsumingEnumerable()) a(); }) { IsBackground = true };
             t.SetApartmentState(ApartmentState.STA);
             t.Start();
-            ready.Wait();
-            return c;
+            return t;
         });
 
-        // Opens the launcher, runs body on its UI thread, then closes it.
+        // Opens the launcher as its start does, runs body on its UI thread, then closes it.
         public static void Run(Func<Lobby, Task> body) {
             Exception err = null;
             var closed = new ManualResetEventSlim();
-            ui.Value.BeginInvoke(new Action(() => {
-                var lobby = new Lobby();
-                lobby.FormClosed += (s, e) => closed.Set();
-                lobby.Shown += async (s, e) => {
-                    try { await Task.Delay(300); await body(lobby); } catch (Exception x) { err = x; }
-                    if (!lobby.IsDisposed) lobby.Close();
-                };
-                lobby.Show();
-            }));
-            if (!closed.Wait(120000)) throw new TimeoutException("the launcher did not close");
+            work.Add(() => {
+                try {
+                    var lobby = new Lobby();
+                    lobby.Shown += async (s, e) => {
+                        try { await Task.Delay(300); await body(lobby); } catch (Exception x) { err = x; }
+                        if (!lobby.IsDisposed) lobby.Close();
+                    };
+                    Application.Run(lobby);
+                } catch (Exception x) { err = x; }
+                closed.Set();
+            });
+            _ = ui.Value;
+            if (!closed.Wait(30000)) throw new TimeoutException("the launcher did not close");
             if (err != null) throw new Exception(err.Message, err);
         }
 
@@ -85,11 +87,14 @@ namespace TMVFANMP.Tests {
         public static async Task Answer(string answer, Action<Form> act = null) {
             Form f = null;
             await Until(() => (f = Application.OpenForms.Cast<Form>().LastOrDefault(x => !(x is Lobby) && x.Visible)) != null);
-            await Task.Delay(200);
             act?.Invoke(f);
-            All(f).OfType<Button>().First(b => b.Text.Replace("&", "") == answer).PerformClick();
+            var button = All(f).OfType<Button>().First(b => b.Text.Replace("&", "") == answer);
+            // a button clicks only once its window can take input
+            for (int i = 0; i < 100 && f.Visible && !f.IsDisposed; i++) { button.PerformClick(); await Task.Delay(100); }
         }
 
-        public static void End(Process p) { try { if (p != null && !p.HasExited) p.Kill(); } catch { } }
+        // Ends the stand-in games and servers whose command line holds this text.
+        public static void End(string text) { Process.Start("pkill", "-f \"" + text + "\"").WaitForExit(); }
+        public static void EndServers() => End(Core.DataDir);
     }
 }
