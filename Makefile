@@ -1,5 +1,5 @@
-# `make` builds the launcher and the stand-ins, `make test` also runs every test, `make run` starts
-# the launcher with the stand-ins (under a display; on a machine without one: xvfb-run -a make run).
+# `make` builds the launcher and the stand-ins, `make test` also runs every test (under Xvfb, with a
+# window manager that puts the launcher in front), `make run` starts the launcher with the stand-ins.
 NATIVE := build/native
 LAUNCHER := src/bin/Debug/net48/TMVFANMP.exe
 export MONO_IOMAP := all
@@ -18,7 +18,7 @@ $(NATIVE)/libxinput1_4.so: stubs/xinput/xinput.c
 	mkdir -p $(NATIVE) && gcc -shared -fPIC -O2 -o $@ $<
 
 test: all
-	xvfb-run -a -s "-screen 0 1280x800x24" dotnet test tests
+	xvfb-run -a -s "-screen 0 1280x800x24" sh -c "matchbox-window-manager -use_titlebar no & dotnet test tests"
 
 run: all
 	stubs/discord/bin/discord-standin & trap "kill $$!" EXIT; mono $(LAUNCHER)

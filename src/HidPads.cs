@@ -122,7 +122,7 @@ namespace TMVFANMP {
                 ushort[] dirs = { Up, Up | Right, Right, Down | Right, Down, Down | Left, Left, Up | Left };
                 return h >= 0 && h < 8 ? dirs[h] : (ushort)0;
             }
-            static float Axis(int v, int max) { return Math.Max(-1f, Math.Min(1f, (v - (max + 1) / 2f) / (max / 2f))); }
+            static float Axis(int v, int max) { return (v - max / 2f) / (max / 2f); }
         }
 
         static readonly Dictionary<string, Pad> pads = new Dictionary<string, Pad>();
