@@ -29,11 +29,8 @@ namespace TMVFANMP.Tests {
         public void MasterListsTheServersThatToldIt() {
             try {
                 Core.RunMaster(17720);
-                Thread.Sleep(1500);
                 Core.HostServer("Listed", 17721, 4, "", "Highway", 1, true, "127.0.0.1:17720", 0);
-                var list = Enumerable.Range(0, 40).Select(i => { Thread.Sleep(250); return Core.MasterList("127.0.0.1:17720").Result; })
-                    .First(l => l.Count > 0);
-                var s = list.Single();
+                var s = Listed("127.0.0.1:17720", 1).Single();
                 Assert.Equal(("Listed", "127.0.0.1", 17721, 4, false, "Highway"), (s.Name, s.Ip, s.Port, s.Max, s.Password, s.Map));
             } finally { EndServers(); }
         }

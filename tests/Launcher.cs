@@ -93,6 +93,16 @@ namespace TMVFANMP.Tests {
             for (int i = 0; i < 100 && f.Visible && !f.IsDisposed; i++) { button.PerformClick(); await Task.Delay(100); }
         }
 
+        // What a master lists once it lists count servers (it and the servers take a moment to start).
+        public static List<ServerInfo> Listed(string master, int count) {
+            var list = new List<ServerInfo>();
+            for (int i = 0; i < 80 && list.Count < count; i++) {
+                Thread.Sleep(250);
+                try { list = Core.MasterList(master).Result; } catch (AggregateException) { }
+            }
+            return list;
+        }
+
         // Ends the stand-in games and servers whose command line holds this text.
         public static void End(string text) { Process.Start("pkill", "-f \"" + text + "\"").WaitForExit(); }
         public static void EndServers() => End(Core.DataDir);

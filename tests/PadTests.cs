@@ -35,6 +35,12 @@ namespace TMVFANMP.Tests {
                     await Tap("0x2000");                                            // B backs out of it
                     await Until(() => !Application.OpenForms.OfType<CarSelectForm>().Any(f => f.Visible));
                     await Task.Delay(300);
+                    await Tap("0x2");                                               // down to the level list
+                    var level = (ComboBox)l.ActiveControl;
+                    await Tap("0x1000");                                            // A opens it, B closes it
+                    Assert.True(level.DroppedDown);
+                    await Tap("0x2000");
+                    Assert.False(level.DroppedDown);
                     await Tap("0x10");                                              // Start: Play
                     Assert.StartsWith("Starting TM5 - single player", Status(l));
                     await Tap("0x100");                                             // LB back a page

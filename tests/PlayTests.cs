@@ -33,12 +33,11 @@ namespace TMVFANMP.Tests {
             NewGame();
             try {
                 Core.RunMaster(17730);
-                System.Threading.Thread.Sleep(1500);
                 Core.HostServer("Open one", 17731, 4, "", "Highway", 2, true, "127.0.0.1:17730", 0);
                 Core.HostServer("Full one", 17732, 0, "", "3Swamp", 0, true, "127.0.0.1:17730", 1);
                 Core.Set("Master", Environment.MachineName + ":17730");
                 Core.Set("Direct", "127.0.0.1:17739");
-                System.Threading.Thread.Sleep(2500);
+                Listed("127.0.0.1:17730", 2);
                 Run(async l => {
                     Click(l, "Online");
                     var list = All(l).OfType<ListView>().Single();

@@ -47,14 +47,15 @@ namespace TMVFANMP {
             }
         }
 
-        // Tells the master about this server now and every 20 s.
+        // Tells the master about this server now and every 20 s (every second while it can't be reached).
         static void Announce(string master, string name, int port, int max, bool password, string level) {
             string url = (master.StartsWith("http", StringComparison.OrdinalIgnoreCase) ? master : "http://" + master).TrimEnd('/') + "/servers";
             string body = new JavaScriptSerializer().Serialize(new { name, port, players = 0, max, password, map = level });
             while (true) {
-                try { using (var wc = new WebClient()) wc.UploadString(url, body); }
+                bool told = false;
+                try { using (var wc = new WebClient()) wc.UploadString(url, body); told = true; }
                 catch (Exception e) { Console.WriteLine("master " + url + ": " + e.Message); }
-                Thread.Sleep(20000);
+                Thread.Sleep(told ? 20000 : 1000);
             }
         }
 
