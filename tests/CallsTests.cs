@@ -8,12 +8,6 @@ using static TMVFANMP.Tests.Launcher;
 namespace TMVFANMP.Tests {
     // The calls for the server and the game: HostServer, Ping, RunMaster, MasterList, Launch.
     public class CallsTests {
-        static ServerInfo PingWhenUp(string host, int port) {
-            ServerInfo info = null;
-            for (int i = 0; i < 40 && info == null; i++) info = Core.Ping(host, port, 250).Result;
-            return info;
-        }
-
         [Fact]
         public void HostServerAnswersPingWithWhatItWasStartedWith() {
             try {

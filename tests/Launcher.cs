@@ -93,6 +93,13 @@ namespace TMVFANMP.Tests {
             for (int i = 0; i < 100 && f.Visible && !f.IsDisposed; i++) { button.PerformClick(); await Task.Delay(100); }
         }
 
+        // A server's answer once it is up (a started server takes a moment to listen).
+        public static ServerInfo PingWhenUp(string host, int port) {
+            ServerInfo info = null;
+            for (int i = 0; i < 40 && info == null; i++) info = Core.Ping(host, port, 250).Result;
+            return info;
+        }
+
         // What a master lists once it lists count servers (it and the servers take a moment to start).
         public static List<ServerInfo> Listed(string master, int count) {
             var list = new List<ServerInfo>();

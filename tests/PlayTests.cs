@@ -99,8 +99,7 @@ namespace TMVFANMP.Tests {
                     At<NumericUpDown>(l, 132, 202).Value = 17752;
                     Click(l, "Start server & play");
                 });
-                ServerInfo info = null;
-                for (int i = 0; i < 40 && info == null; i++) info = Core.Ping("127.0.0.1", 17751, 250).Result;
+                var info = PingWhenUp("127.0.0.1", 17751);
                 Assert.Equal(("My battle", 8, true, Proto.StoryContinue, 3, 2), (info.Name, info.Max, info.Password, info.Map, info.Difficulty, info.Mode));
                 Assert.NotNull(Core.Ping("127.0.0.1", 17752, 1500).Result);
                 Assert.StartsWith("--tmv-connect 127.0.0.1:17752 --tmv-name", Launches(game).Single());
