@@ -138,7 +138,7 @@ namespace TMVFANMP {
                     // "3=x=Sweet Tooth" gives "Sweet Tooth". Any read error falls back to the
                     // built-in list.
                     var cars = File.ReadAllLines(file).Select(l => l.Split('=')).Where(p => p.Length >= 3).Select(p => p[2]).ToList();
-                    if (cars.Count > 0 && cars.Count != DefaultCars.Length) return cars;
+                    if (cars.Count > 0) return cars;
                 } catch { }
             }
             return DefaultCars.ToList();

@@ -43,6 +43,7 @@ namespace TMVFANMP {
         readonly long launcherStart = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
         string page = "Local Co-op";
         bool listed;
+        int refreshes;   // only the latest server refresh fills the list
         public const string DiscordUrl = "https://discord.gg/example";
         // shown until the server's copy loads - the newest release's notes
         const string BuiltInNews =
@@ -401,6 +402,7 @@ namespace TMVFANMP {
         }
 
         async Task RefreshServers() {
+            int mine = ++refreshes;
             servers.Items.Clear();
             Status("Looking for servers...");
             List<ServerInfo> found = new List<ServerInfo>();
@@ -437,6 +439,7 @@ namespace TMVFANMP {
                 } catch {}
                 return f2;
             }).ToList()));
+            if (mine != refreshes) return;
             // false sorts before true, so reachable servers come first, fastest first, and
             // unreachable ones (Ping < 0) go last.
             foreach (var f in rows.OrderBy(r => r.Ping < 0).ThenBy(r => r.Ping)) {

@@ -265,7 +265,7 @@ namespace TMVFANMP
             if (cur is TextBox)
             {
                 // If the keyboard cannot be started, A does nothing.
-                try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("osk.exe") { UseShellExecute = true }); } catch { }
+                try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("osk.exe") { UseShellExecute = true })?.Dispose(); } catch { }
                 return;
             }
         }

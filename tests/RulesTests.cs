@@ -79,7 +79,7 @@ namespace TMVFANMP.Tests {
             File.WriteAllLines(file, new[] { "0=a=Axel", "junk", "1=b=Mr. Grimm=x" });
             Assert.Equal(new[] { "Axel", "Mr. Grimm" }, Core.Cars());
             File.WriteAllLines(file, Enumerable.Range(0, builtIn).Select(i => i + "=x=Car " + i));
-            Assert.Equal("Roadkill", Core.Cars()[0]);
+            Assert.Equal("Car 0", Core.Cars()[0]);
         }
 
         [Fact]
