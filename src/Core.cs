@@ -150,7 +150,7 @@ namespace TMVFANMP {
             public string Name;                  // null = your base name from settings
             public int? Car;                    // null = the car saved in settings
             public string Host = "";            // empty = play ALONE (no match)
-            public int Port = 7777;
+            public int Port = Proto.DefaultPort;
             public string Password = "";
             public string ExtraArgs = "";       // passed through verbatim
         }
@@ -262,18 +262,18 @@ namespace TMVFANMP {
         // saves, BepInEx's caches, other people's mods. Returns what it did.
         public static List<string> Uninstall(string game = null) {
             game = game ?? GameDir;
-            var didChange = new List<string>();
+            var removed = new List<string>();
             // A folder that isn't a game gives an empty list and nothing is touched.
-            if (!IsGame(game)) return didChange;
+            if (!IsGame(game)) return removed;
             string bepDir = Path.Combine(game, "BepInEx");
             // The stamp alone decides whether the whole BepInEx folder goes, including any plugins
             // added to it since.
             if (File.Exists(Path.Combine(bepDir, OwnsBepInEx))) {
                 // We put BepInEx there - so the whole bit comes back out (loader, BepInEx, our plugin).
                 foreach (string f in LoaderFiles.Select(f => Path.Combine(game, f)).Where(File.Exists)) {
-                    Recycle(f); didChange.Add(Path.GetFileName(f));
+                    Recycle(f); removed.Add(Path.GetFileName(f));
                 }
-                if (Directory.Exists(bepDir)) { RecycleDir(bepDir); didChange.Add("BepInEx\\"); }
+                if (Directory.Exists(bepDir)) { RecycleDir(bepDir); removed.Add("BepInEx\\"); }
             } else if (Directory.Exists(bepDir)) {
                 // BepInEx was already in the game before we were (someone else's mods): leave it and its
                 // config, caches and plugins entirely alone - take out just our own bits.
@@ -283,7 +283,7 @@ namespace TMVFANMP {
                                              Path.Combine(bepDir, "TMVFANMP_cars.txt") }
                              .Concat(Directory.GetFiles(bepDir, "TMVFANMP-*.log")).Where(File.Exists)) {
                     // Reported relative to the game, e.g. "BepInEx\plugins\TMVFANMP.dll".
-                    Recycle(f); didChange.Add("BepInEx\\" + f.Substring(bepDir.Length).TrimStart('\\'));
+                    Recycle(f); removed.Add("BepInEx\\" + f.Substring(bepDir.Length).TrimStart('\\'));
                 }
             }
             // Player 2's co-op copy of the game folder, if there is one.
@@ -292,9 +292,9 @@ namespace TMVFANMP {
                 // A "_Player2" folder with the exe but without our marker or plugin is left alone,
                 // so a folder that merely has the same name is never recycled.
                 bool ours = File.Exists(Path.Combine(p2, P2Marker)) || File.Exists(Path.Combine(p2, "BepInEx", "plugins", "TMVFANMP.dll"));
-                if (ours) { RecycleDir(p2); didChange.Add(Path.GetFileName(p2) + "\\ (player 2's copy)"); }
+                if (ours) { RecycleDir(p2); removed.Add(Path.GetFileName(p2) + "\\ (player 2's copy)"); }
             }
-            return didChange;
+            return removed;
         }
 
         // --- controllers ----------------------------------------------------------------
@@ -356,7 +356,7 @@ namespace TMVFANMP {
         public static string HudArg() {
             // With nothing saved this gives "safe=0,hp=1,flash=1,dmg=1,tags=1,bar=1".
             var keys = new[] { new { k = "safe", d = false }, new { k = "hp", d = true }, new { k = "flash", d = true }, new { k = "dmg", d = true }, new { k = "tags", d = true }, new { k = "bar", d = true } };
-            return string.Join(",", keys.Select(k => k.k + "=" + (Core.HudOn(k.k, k.d) ? "1" : "0")));
+            return string.Join(",", keys.Select(k => k.k + "=" + (HudOn(k.k, k.d) ? "1" : "0")));
         }
 
         // Launches the game with everything passed through on the command line (the plugin reads it).
@@ -372,7 +372,7 @@ namespace TMVFANMP {
             if (o.Password.Length > 0) args.Append("--tmv-password ").Append(Quote(o.Password)).Append(' ');
             // -1 when no car is saved and none is given.
             args.Append("--tmv-car ").Append(o.Car ?? GetInt("Car", -1)).Append(' ');
-            args.Append("--tmv-hud ").Append(Core.HudArg()).Append(' ');
+            args.Append("--tmv-hud ").Append(HudArg()).Append(' ');
             args.Append("--tmv-controls ").Append(Get("Controls", "auto")).Append(' ');
             args.Append(o.ExtraArgs);
             // Trim drops the trailing space left when ExtraArgs is empty.
@@ -449,7 +449,7 @@ namespace TMVFANMP {
         // --- servers --------------------------------------------------------------------
 
         // FNV-1a hash of the bytes.
-        static uint Crc(byte[] data) {
+        static uint Fnv1a(byte[] data) {
             uint h = 2166136261u;
             // XOR before multiply is the 1a order. Changing it changes the fallback file names, so
             // files already written would not be reused.
@@ -471,7 +471,7 @@ namespace TMVFANMP {
                     } catch (IOException) {
                         // The name comes from the bytes, so one build always reuses its own
                         // fallback copy and a different build gets a different one.
-                        string alt = Path.Combine(DataDir, "TMVFANMP_Server-0.0.4-" + Crc(want).ToString("x8") + ".exe");
+                        string alt = Path.Combine(DataDir, "TMVFANMP_Server-0.0.4-" + Fnv1a(want).ToString("x8") + ".exe");
                         if (!File.Exists(alt) || !File.ReadAllBytes(alt).SequenceEqual(want)) File.WriteAllBytes(alt, want);
                         return alt;
                     }
@@ -508,7 +508,7 @@ namespace TMVFANMP {
         }
 
         // Runs a server list (master) only, on this machine.
-        public static Process RunMaster(int port = 7777) {
+        public static Process RunMaster(int port = Proto.DefaultPort) {
             return Process.Start(new ProcessStartInfo(ServerExe, string.Format("--master-only --master-port {0}", port)) {
                 WorkingDirectory = DataDir,
                 UseShellExecute = true,
@@ -545,9 +545,7 @@ namespace TMVFANMP {
                 }
                 return list;
             }
-            var hp = HostPort(master, 7777);
-            string mh = hp.Item1;
-            int mp = hp.Item2;
+            var (mh, mp) = HostPort(master, Proto.DefaultPort);
             bool tryLocal = false;
             try {
                 using (var wc = new WebClient())
@@ -586,7 +584,7 @@ namespace TMVFANMP {
             using (var u = new UdpClient()) {
                 // The ping time starts before the send, so it covers the whole round trip.
                 var sw = Stopwatch.StartNew();
-                byte[] query = Proto.Packet(20, null);
+                byte[] query = Proto.Packet(Proto.InfoReq, null);
                 await u.SendAsync(query, query.Length, host, port);
                 Task<UdpReceiveResult> recv = u.ReceiveAsync();
                 // On timeout the using block disposes the client, which ends the pending receive.
@@ -595,7 +593,7 @@ namespace TMVFANMP {
                 byte type;
                 BinaryReader r;
                 // A reply of any other type, or one Proto.Open rejects, is treated as no answer.
-                if (!Proto.Open(res.Buffer, res.Buffer.Length, out type, out r) || type != 21) return null;
+                if (!Proto.Open(res.Buffer, res.Buffer.Length, out type, out r) || type != Proto.Info) return null;
                 // The fields are read in the order the server writes them. A short reply throws
                 // rather than returning null.
                 return new ServerInfo {

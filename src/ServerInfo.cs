@@ -1,6 +1,3 @@
-using System.Net.Sockets;
-using System.Windows.Forms;
-
 namespace TMVFANMP
 {
     // one entry of the server browser

@@ -21,7 +21,7 @@ namespace TMVFANMP {
             // "--key value", or "--flag" alone when the next argument is another option
             for (int i = 0; i < args.Length; i++)
                 if (args[i].StartsWith("--")) opts[args[i].Substring(2)] = i + 1 < args.Length && !args[i + 1].StartsWith("--") ? args[++i] : "1";
-            if (opts.ContainsKey("master-only")) Master(int.Parse(Opt("master-port", "7777")));
+            if (opts.ContainsKey("master-only")) Master(int.Parse(Opt("master-port", Proto.DefaultPort.ToString())));
             else Game();
         }
 
