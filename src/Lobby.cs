@@ -411,11 +411,11 @@ namespace TMVFANMP {
             catch (Exception e) { masterOk = false; Status("Master list unreachable (" + e.Message + ") - use Direct connect."); }
 
             // the direct-connect address (last joined, incl. LAN servers) also gets pinged and shown, so it always has a row
-            var dp = Core.HostPort(Core.Get("Direct", ""), 7777); string dh = dp.Item1; int dp_ = dp.Item2;
+            var (dh, dport) = Core.HostPort(Core.Get("Direct", ""), Proto.DefaultPort);
             // The direct-connect address is added only when no listed server has exactly the same
             // "host:port" text, so it never appears twice. Without a port, 7777 is assumed.
-            if (dh.Length > 0 && !found.Any(f2 => f2.Address == dh + ":" + dp_))
-                found.Add(new ServerInfo { Name = "(last joined)", Ip = dh, Port = dp_ });
+            if (dh.Length > 0 && !found.Any(f2 => f2.Address == dh + ":" + dport))
+                found.Add(new ServerInfo { Name = "(last joined)", Ip = dh, Port = dport });
 
             // All servers are pinged at once, so the refresh takes about as long as the slowest
             // row: 1.5 s, plus 0.6 s for the loopback retry. A failure inside one row is
@@ -448,7 +448,7 @@ namespace TMVFANMP {
                 bool full = f.Ping >= 0 && f.Players >= f.Max;
                 var li = new ListViewItem(new[] {
                     f.Name + (f.Password ? "  [password]" : "") + (f.Ip == "127.0.0.1" ? "  (this PC)" : ""),
-                    f.Ping < 0 ? "-" : (f.Mode == 1 ? "DM: " : f.Mode == 2 ? "Story: " : "") + Proto.LevelName(f.Map),
+                    f.Ping < 0 ? "-" : (f.Mode == Proto.ModeDeathmatch ? "DM: " : f.Mode == Proto.ModeStory ? "Story: " : "") + Proto.LevelName(f.Map),
                     f.Ping < 0 ? "-" : Proto.DifficultyName(f.Difficulty),
                     f.Ping < 0 ? "?" : f.Players + "/" + f.Max + (full ? " FULL" : ""),
                     f.Ping < 0 ? "offline" : f.Ping + " ms",
@@ -472,7 +472,7 @@ namespace TMVFANMP {
             // The listed full/password data is used only while the selected row still matches the
             // address in the box. If the box was edited, the server is asked again below.
             if (sel != null && sel.Address == addr && sel.Ping >= 0 && sel.Players >= sel.Max) { Status("That server is full (" + sel.Max + " players).", Theme.Red); return; }
-            var hp = Core.HostPort(addr, 7777); string h = hp.Item1; int p = hp.Item2;
+            var (h, p) = Core.HostPort(addr, Proto.DefaultPort);
             bool needPw = sel != null && sel.Address == addr && sel.Password;
             // typed-in address: ask the server if it's full and whether it needs a password
             if (sel == null || sel.Address != addr) {
@@ -553,7 +553,7 @@ namespace TMVFANMP {
         /// Only index 1 continues a saved story. 0, or -1 with nothing picked, starts from the
         /// intro.
         /// </summary>
-        static string StoryStart(int i) { return i == 1 ? "StoryContinue" : "Intro"; }
+        static string StoryStart(int i) { return i == 1 ? Proto.StoryContinue : Proto.StoryNew; }
 
         Control HostPage() {
             var card = new Card("Your server") { Dock = DockStyle.Fill };
@@ -564,8 +564,8 @@ namespace TMVFANMP {
             var diff = UI.Pick(160, Proto.Difficulties, Core.GetInt("HostDifficulty", 1));
             diff.Location = new Point(332, 138);
             // Max players is limited to 2-100 and the port to 1-65535.
-            var hm = UI.N(Core.GetInt("HostMax", 4), 2, 100); hm.Location = new Point(16, 202);
-            var hp = UI.N(Core.GetInt("HostPort", 7777), 1, 65535); hp.Width = 100; hp.Location = new Point(132, 202);
+            var hm = UI.N(Core.GetInt("HostMax", Proto.DefaultMax), 2, Proto.MaxPlayers); hm.Location = new Point(16, 202);
+            var hp = UI.N(Core.GetInt("HostPort", Proto.DefaultPort), 1, 65535); hp.Width = 100; hp.Location = new Point(132, 202);
             var hpw = UI.T(Core.Get("HostPassword", ""), 180); hpw.Location = new Point(260, 202);
             var hw = UI.C("Show my server in everyone's server list", Core.Get("HostMaster", "1") == "1");
             hw.Location = new Point(16, 244);
@@ -583,7 +583,7 @@ namespace TMVFANMP {
             var olives = UI.N(Core.GetInt("HostLives", 3), 1, 99); olives.Width = 80; olives.Location = new Point(700, 138);
             var olivesHead = UI.Head("Lives", 700, 116);
             Action refreshOnline = () => {
-                bool story = onlineMode() == 2, dm = onlineMode() == 1;
+                bool story = onlineMode() == Proto.ModeStory, dm = onlineMode() == Proto.ModeDeathmatch;
                 level.Visible = !story; ostart.Visible = story;
                 olevelHead.Text = story ? "STORY" : "LEVEL";
                 olives.Visible = olivesHead.Visible = dm;   // lives are a deathmatch thing
@@ -595,7 +595,7 @@ namespace TMVFANMP {
             // One handler serves both buttons. The sender tells them apart below: only "Start
             // server & play" also launches the game.
             EventHandler start = (s, e) => {
-                bool story = onlineMode() == 2;
+                bool story = onlineMode() == Proto.ModeStory;
                 // In story mode the "level" sent to the server is the story start name, not a map.
                 string lv = story ? StoryStart(ostart.SelectedIndex) : Proto.Levels[Math.Max(0, level.SelectedIndex)][0];
                 if (story) Core.Set("StoryStart", ostart.SelectedIndex.ToString());
@@ -610,7 +610,7 @@ namespace TMVFANMP {
                     // Points Direct connect at the new local server, so Join on the Online page
                     // reaches it.
                     direct.Text = "127.0.0.1:" + hp.Value;
-                    if (s == (object)go) Play(new Core.LaunchOptions { Host = "127.0.0.1", Port = (int)hp.Value, Password = hpw.Text });
+                    if (s == go) Play(new Core.LaunchOptions { Host = "127.0.0.1", Port = (int)hp.Value, Password = hpw.Text });
                     else Status("Server started (its window is minimized on the taskbar).", Theme.Green);
                 } catch (Exception ex) { Status("Couldn't start the server: " + ex.Message, Theme.Red); }
             };
@@ -658,14 +658,14 @@ namespace TMVFANMP {
             diff.Location = new Point(508, 138);
             var mode = UI.Pick(140, Proto.Modes, Core.GetInt("LocalMode", 0)); mode.Location = new Point(508, 202);
             // Local deathmatch lives are limited to 1-20, and the host page allows 1-99.
-            var kl = UI.N(Core.GetInt("LocalLives", 3), 1, 20); kl.Width = 70; kl.Location = new Point(668, 202);
+            var lives = UI.N(Core.GetInt("LocalLives", 3), 1, 20); lives.Width = 70; lives.Location = new Point(668, 202);
             // story mode replaces the level list with the story start
             var start = UI.Pick(230, StoryStarts, Core.GetInt("StoryStart", 0));
             start.Location = level.Location;
             var levelHead = UI.Head("Level", 508, 52);
             Action refreshLocal = () => {
-                bool story = mode.SelectedIndex == 2;
-                kl.Enabled = mode.SelectedIndex == 1;                                // lives count in deathmatch only
+                bool story = mode.SelectedIndex == Proto.ModeStory;
+                lives.Enabled = mode.SelectedIndex == Proto.ModeDeathmatch;   // lives count in deathmatch only
                 level.Visible = !story; start.Visible = story;
                 levelHead.Text = story ? "STORY" : "LEVEL";
             };
@@ -673,7 +673,7 @@ namespace TMVFANMP {
             refreshLocal();
 
             var local = new LobbyButton("Start local co-op", true) { Location = new Point(16, 316), Width = 300 };
-            local.Click += async (s, e2) => {
+            local.Click += async (s, e) => {
                 Core.Set("P2Car", p2car.Index.ToString());
                 Core.Set("Car", p1car.Index.ToString());
                 if (p1name.Text.Trim().Length > 0) Core.Set("Name", p1name.Text.Trim());
@@ -710,15 +710,15 @@ namespace TMVFANMP {
                         return;
 
                 // what each game plays on: two keyboards, two controllers (each told its slot), or one of each
-                string P1AS = "", P2AS = "";
+                string input1 = "", input2 = "";
                 // Two keyboards get kb1/kb2. Two controllers each get a slot (player 1 = 0, player
                 // 2 = 1) plus the other player's kind. With one of each, no slot is sent.
-                if (!p1pad && !p2pad) { P1AS = kb1; P2AS = kb2; }
+                if (!p1pad && !p2pad) { input1 = kb1; input2 = kb2; }
                 else if (p1pad && p2pad) {
-                    P1AS = "gamepad --tmv-pad " + kind1 + " --tmv-padslot 0 --tmv-otherpad " + kind2;
-                    P2AS = "gamepad --tmv-pad " + kind2 + " --tmv-padslot 1 --tmv-otherpad " + kind1;
+                    input1 = "gamepad --tmv-pad " + kind1 + " --tmv-padslot 0 --tmv-otherpad " + kind2;
+                    input2 = "gamepad --tmv-pad " + kind2 + " --tmv-padslot 1 --tmv-otherpad " + kind1;
                 }
-                else { P1AS = p1pad ? "gamepad --tmv-pad " + kind1 : "keyboard"; P2AS = p2pad ? "gamepad --tmv-pad " + kind2 : "keyboard"; }
+                else { input1 = p1pad ? "gamepad --tmv-pad " + kind1 : "keyboard"; input2 = p2pad ? "gamepad --tmv-pad " + kind2 : "keyboard"; }
 
                 try {
                     // The button stays disabled until the whole start sequence ends, and the
@@ -727,21 +727,21 @@ namespace TMVFANMP {
                     // Player 2's game is prepared off the UI thread. Its progress messages go
                     // through BeginInvoke because Status writes to a label.
                     var p2game = await Task.Run(() => Core.PreparePlayer2(m => BeginInvoke(new Action(() => Status(m)))));
-                    string lv = mode.SelectedIndex == 2
+                    string lv = mode.SelectedIndex == Proto.ModeStory
                         ? StoryStart(start.SelectedIndex)
                         : Proto.Levels[Math.Max(0, level.SelectedIndex)][0];
-                    int port = Core.GetInt("HostPort", 7777);
+                    int port = Core.GetInt("HostPort", Proto.DefaultPort);
                     // Mode, lives, level and difficulty are saved only after player 2's game was
                     // prepared. Names, cars and inputs were already saved above, even if this step
                     // throws.
-                    Core.Set("LocalMode", mode.SelectedIndex.ToString()); Core.Set("LocalLives", kl.Value.ToString());
-                    if (mode.SelectedIndex == 2) Core.Set("StoryStart", start.SelectedIndex.ToString()); else Core.Set("LocalLevel", lv);
+                    Core.Set("LocalMode", mode.SelectedIndex.ToString()); Core.Set("LocalLives", lives.Value.ToString());
+                    if (mode.SelectedIndex == Proto.ModeStory) Core.Set("StoryStart", start.SelectedIndex.ToString()); else Core.Set("LocalLevel", lv);
                     Core.Set("LocalDifficulty", diff.SelectedIndex.ToString());
                     // The local server always allows 4 players, has no password and is not listed
                     // (no master address). The final arguments pass true and player 1's name.
                     Core.HostServer(Core.Get("HostName", "Player's battle"), port, 4, "",
                         lv, diff.SelectedIndex, false, "",
-                        mode.SelectedIndex, (int)kl.Value,
+                        mode.SelectedIndex, (int)lives.Value,
                         true, Core.Get("Name", ""));
                     // 1.5 s for the server to come up before player 1 joins, then 3 s more before
                     // player 2, so about 4.5 s in all before both games are starting.
@@ -749,14 +749,14 @@ namespace TMVFANMP {
                     // A missing file or a failed delete is ignored, and the start goes on.
                     try { File.Delete(Path.Combine(Path.GetTempPath(), "TMVFANMP_keyboards.txt")); } catch {}
                     Core.Launch(new Core.LaunchOptions { Host = "127.0.0.1", Port = port, Car = p1car.Index,
-                        ExtraArgs = "--tmv-input " + P1AS + " --tmv-window " + Core.Half(0) });
+                        ExtraArgs = "--tmv-input " + input1 + " --tmv-window " + Core.Half(0) });
                     await Task.Delay(3000);   // player 1's game starts first
                     Core.Launch(new Core.LaunchOptions { Host = "127.0.0.1", Port = port, Game = p2game, Name = Core.Get("P2Name", "Player 2"),
-                        Car = p2car.Index, ExtraArgs = "--tmv-input " + P2AS + " --tmv-mute --tmv-window " + Core.Half(1) });
+                        Car = p2car.Index, ExtraArgs = "--tmv-input " + input2 + " --tmv-mute --tmv-window " + Core.Half(1) });
                     Status(!p1pad && !p2pad
                         ? "Two keyboards: player 1 presses ENTER on their keyboard (left window), then player 2 on theirs (right window)."
                         : "Local co-op: player 1 = " + Who(p1pad, kind1) + " (left window), player 2 = " + Who(p2pad, kind2) + " (right window). Click either window - both keep working.", Theme.Green);
-                } catch (Exception e3) { Status("Local co-op: " + e3.Message, Theme.Red); }
+                } catch (Exception ex) { Status("Local co-op: " + ex.Message, Theme.Red); }
                 finally { local.Enabled = true; }
             };
             var tip = UI.L("Each player plays on the keyboard or a controller (Xbox, PS4, PS5, Switch Pro or generic). Two keyboards: each player presses ENTER\n" +
@@ -770,7 +770,7 @@ namespace TMVFANMP {
                 UI.Head("Player 1 name", 16, 52), p1name, UI.Head("Player 1 plays on", 16, 116), p1input, UI.Head("Player 1 car", 16, 180), p1car,
                 UI.Head("Player 2 name", 262, 52), p2name, UI.Head("Player 2 plays on", 262, 116), p2input, UI.Head("Player 2 car", 262, 180), p2car,
                 levelHead, level, start, UI.Head("Difficulty", 508, 116), diff,
-                UI.Head("Mode", 508, 180), mode, UI.Head("Lives", 668, 180), kl, local, tip 
+                UI.Head("Mode", 508, 180), mode, UI.Head("Lives", 668, 180), lives, local, tip 
             });
             return card;
         }
@@ -876,13 +876,12 @@ namespace TMVFANMP {
         static Version NewsVersion(string news) {
             // Only a "v" version at the very start counts (leading whitespace allowed). "v0.0.4 -
             // ..." gives 0.0.4. Text without one gives 0.0.0.
-            var m = System.Text.RegularExpressions.Regex.Match(news ?? "", @"^\s*v(\d+\.\d+\.\d+)");
+            var m = Regex.Match(news ?? "", @"^\s*v(\d+\.\d+\.\d+)");
             Version v; return m.Success && Version.TryParse(m.Groups[1].Value, out v) ? v : new Version(0, 0, 0);
         }
 
         // News page: starts with what's built into the launcher (works offline) and swaps in the server's copy if it's at least as new and reachable.
         Control NewsPage() {
-            var W = this;
             var c = new Card("Latest update") { Dock = DockStyle.Fill, AutoScroll = true };
             var text = UI.L(BuiltInNews, 10.5f, Theme.Text); text.Location = new Point(16, 52);
             var report = new LobbyButton("Found a bug? Tell us on Discord", false) { Width = 320, Height = 36 };
@@ -906,7 +905,7 @@ namespace TMVFANMP {
                         // The download ends after an await, so the window may already be gone. An
                         // equal version also replaces the built-in text. Empty or older notes
                         // leave the built-in ones in place.
-                        if (news.Length > 0 && !W.IsDisposed && NewsVersion(news) >= NewsVersion(BuiltInNews)) { text.Text = news; Layout(); }
+                        if (news.Length > 0 && !IsDisposed && NewsVersion(news) >= NewsVersion(BuiltInNews)) { text.Text = news; Layout(); }
                     }
                 } catch {}   // unreachable - the built-in notes stay
             };
