@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.IO.Compression;
+using System.Linq;
 using System.Windows.Forms;
 
 namespace TMVFANMP
@@ -183,7 +184,7 @@ namespace TMVFANMP
             // 40 gives 4.
             int i = ((f % imgs.Length) + imgs.Length) % imgs.Length;
             // a missing frame shows the first frame that loaded instead of a blank.
-            return imgs[i] ?? System.Linq.Enumerable.FirstOrDefault(imgs, x => x != null);
+            return imgs[i] ?? imgs.FirstOrDefault(x => x != null);
         }
     }
 
@@ -206,7 +207,7 @@ namespace TMVFANMP
             this.names = names;
             this.allowGame = allowGame;
             // clamps into range. with allowGame and 10 names, -5 becomes -1 and 99 becomes 9. with
-            // no names, 0 is used and Name shows "?".
+            // no names, 0 is used and CarName shows "?".
             index = Math.Max(allowGame ? -1 : 0, Math.Min(names.Count - 1, selected));
             spin.Tick += delegate
             {
@@ -255,7 +256,7 @@ namespace TMVFANMP
             Index = ((index - lo + d) % n + n) % n + lo;
         }
 
-        private string Name
+        private string CarName
         {
             get
             {
@@ -321,7 +322,7 @@ namespace TMVFANMP
                     g.DrawPath(pen, p);
                 }
                 int tx = w + 10;
-                TextRenderer.DrawText(g, Name.ToUpperInvariant(), Theme.H(r.Height > 60 ? 13 : 10), new Rectangle(tx, r.Height > 60 ? 6 : 0, r.Width - tx - 6, r.Height > 60 ? r.Height / 2 + 8 : r.Height), Theme.Text, TextFormatFlags.Left | (r.Height > 60 ? TextFormatFlags.Bottom : TextFormatFlags.VerticalCenter) | TextFormatFlags.WordBreak | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix);
+                TextRenderer.DrawText(g, CarName.ToUpperInvariant(), Theme.H(r.Height > 60 ? 13 : 10), new Rectangle(tx, r.Height > 60 ? 6 : 0, r.Width - tx - 6, r.Height > 60 ? r.Height / 2 + 8 : r.Height), Theme.Text, TextFormatFlags.Left | (r.Height > 60 ? TextFormatFlags.Bottom : TextFormatFlags.VerticalCenter) | TextFormatFlags.WordBreak | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix);
                 // only cards taller than 60 get the two-line layout with the prompt under the
                 // name.
                 if (r.Height > 60)
@@ -423,15 +424,15 @@ namespace TMVFANMP
             select.Click += delegate { DialogResult = DialogResult.OK; Close(); };
             back.Click += delegate { DialogResult = DialogResult.Cancel; Close(); };
             Controls.AddRange(new Control[] { select, back });
-            Layout2();
-            Resize += delegate { Layout2(); };
+            Arrange();
+            Resize += delegate { Arrange(); };
             tick.Tick += delegate { Tick(); };
             tick.Start();
             FormClosed += delegate { tick.Dispose(); };
             Shown += delegate { select.Focus(); };
         }
 
-        private void Layout2()
+        private void Arrange()
         {
             int w = ClientSize.Width, h = ClientSize.Height;
             // the stage is 640 by 400 and centred across the width. the arrows sit just outside
@@ -517,11 +518,11 @@ namespace TMVFANMP
             // through the repeat logic below.
             if (lx > 0.6f)
             {
-                b |= 8;
+                b |= HidPads.Right;
             }
             else if (lx < -0.6f)
             {
-                b |= 4;
+                b |= HidPads.Left;
             }
             // the pad is spinning the picture
             if (Math.Abs(rx) > 0.3f)
@@ -537,9 +538,9 @@ namespace TMVFANMP
             }
             // bits that are down now but were not on the last tick. the buttons below act once per
             // press, and only left and right repeat.
-            ushort ed = (ushort)(b & ~prevPad);
+            ushort pressed = (ushort)(b & ~prevPad);
             prevPad = b;
-            int dir = (b & 4) != 0 ? -1 : (b & 8) != 0 ? 1 : 0;
+            int dir = (b & HidPads.Left) != 0 ? -1 : (b & HidPads.Right) != 0 ? 1 : 0;
             if (dir == 0)
             {
                 navDir = 0;
@@ -552,20 +553,20 @@ namespace TMVFANMP
                 navDir = dir;
                 Step(dir);
             }
-            if ((ed & 0x100) != 0)
+            if ((pressed & HidPads.LB) != 0)
             {
-                // these bits jump five cars at a time in either direction.
+                // LB and RB jump five cars at a time in either direction.
                 Step(-5);
             }
-            if ((ed & 0x200) != 0)
+            if ((pressed & HidPads.RB) != 0)
             {
                 Step(5);
             }
-            if ((ed & (0x1000 | 0x0010)) != 0)
+            if ((pressed & (HidPads.A | HidPads.Start)) != 0)
             {
                 select.PerformClick();
             }
-            if ((ed & 0x2000) != 0)
+            if ((pressed & HidPads.B) != 0)
             {
                 back.PerformClick();
             }

@@ -9,8 +9,8 @@ namespace TMVFANMP {
     // The controllers the launcher reads: XInput slots (Xbox pads) and HID game controllers
     // (PlayStation, Switch Pro and generic pads), each turned into XInput's button layout.
     static class HidPads {
-        // XInput's button bits, which PadNav and CarSelectForm test
-        const ushort Up = 0x1, Down = 0x2, Left = 0x4, Right = 0x8, Start = 0x10, Back = 0x20, LThumb = 0x40, RThumb = 0x80,
+        // XInput's button bits, which CarSelectForm tests too
+        internal const ushort Up = 0x1, Down = 0x2, Left = 0x4, Right = 0x8, Start = 0x10, Back = 0x20, LThumb = 0x40, RThumb = 0x80,
                      LB = 0x100, RB = 0x200, A = 0x1000, B = 0x2000, X = 0x4000, Y = 0x8000;
 
         // Sticks run from -1 to 1, up positive.

@@ -77,8 +77,8 @@ namespace TMVFANMP
             }
             // Past 0.6 the stick sets the same bits as the d-pad, so everything below treats the
             // two as one input.
-            if (ly > 0.6f) b |= 1; else if (ly < -0.6f) b |= 2;
-            if (lx > 0.6f) b |= 8; else if (lx < -0.6f) b |= 4;
+            if (ly > 0.6f) b |= Up; else if (ly < -0.6f) b |= Down;
+            if (lx > 0.6f) b |= Right; else if (lx < -0.6f) b |= Left;
             return b;
         }
 
@@ -258,7 +258,7 @@ namespace TMVFANMP
             if (cur is ListView lv)
             {
                 if (lv.SelectedItems.Count == 0 && lv.Items.Count > 0) lv.Items[0].Selected = true;
-                else System.Windows.Forms.SendKeys.Send("{ENTER}");
+                else SendKeys.Send("{ENTER}");
                 return;
             }
             // A on a text box brings up the on-screen keyboard.
