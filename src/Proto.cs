@@ -179,7 +179,7 @@ namespace TMVFANMP
 
     // PlayerState.Flags, on the wire as one byte.
     [Flags]
-    public enum PF : byte
+    public enum PlayerFlags : byte
     {
         HasCar = 1
     }
@@ -188,13 +188,13 @@ namespace TMVFANMP
     public struct PlayerState
     {
         // Field order is the wire format.
-        public PF Flags;
+        public PlayerFlags Flags;
         public ushort Seq;
         public string Scene, Car;
         public float Px, Py, Pz, Rx, Ry, Rz, Rw, Vx, Vy, Vz;
         public short Hp, MaxHp;
 
-        public bool HasCar => (Flags & PF.HasCar) != 0;
+        public bool HasCar => (Flags & PlayerFlags.HasCar) != 0;
 
         public void Write(BinaryWriter w)
         {
@@ -215,9 +215,9 @@ namespace TMVFANMP
         {
             // Must read in exactly Write's order. A truncated payload throws EndOfStreamException
             // out of here.
-            var s = new PlayerState { Flags = (PF)r.ReadByte(), Seq = r.ReadUInt16(), Scene = Proto.Cap(r.ReadString(), Proto.SceneLen), Car = Proto.Cap(r.ReadString(), Proto.CarLen), Px = r.ReadSingle(), Py = r.ReadSingle(), Pz = r.ReadSingle(), Rx = r.ReadSingle(), Ry = r.ReadSingle(), Rz = r.ReadSingle(), Rw = r.ReadSingle(), Vx = r.ReadSingle(), Vy = r.ReadSingle(), Vz = r.ReadSingle(), Hp = r.ReadInt16(), MaxHp = r.ReadInt16() };
+            var s = new PlayerState { Flags = (PlayerFlags)r.ReadByte(), Seq = r.ReadUInt16(), Scene = Proto.Cap(r.ReadString(), Proto.SceneLen), Car = Proto.Cap(r.ReadString(), Proto.CarLen), Px = r.ReadSingle(), Py = r.ReadSingle(), Pz = r.ReadSingle(), Rx = r.ReadSingle(), Ry = r.ReadSingle(), Rz = r.ReadSingle(), Rw = r.ReadSingle(), Vx = r.ReadSingle(), Vy = r.ReadSingle(), Vz = r.ReadSingle(), Hp = r.ReadInt16(), MaxHp = r.ReadInt16() };
             // A NaN position is treated as a bad read: the car is dropped.
-            if (float.IsNaN(s.Px) || float.IsNaN(s.Py) || float.IsNaN(s.Pz)) s.Flags &= ~PF.HasCar;
+            if (float.IsNaN(s.Px) || float.IsNaN(s.Py) || float.IsNaN(s.Pz)) s.Flags &= ~PlayerFlags.HasCar;
             return s;
         }
     }

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 
@@ -69,8 +68,8 @@ namespace TMVFANMP
                 var cards = UiTest.Controls(lobby).OfType<CarCard>().Where(c => c.Visible).ToList();
                 Say($"car cards on Local Co-op: {cards.Count} ({string.Join(", ", cards.Select(c => c.Who + "=" + c.Index))})");
 
-                var classes = Core.Cars();
-                var picker = new CarSelectForm(classes, cards.Count > 0 ? cards[0].Index : 0, false, "Player 1");
+                var cars = Core.Cars();
+                var picker = new CarSelectForm(cars, cards.Count > 0 ? cards[0].Index : 0, false, "Player 1");
                 picker.StartPosition = FormStartPosition.Manual;
                 // Placed far to the left so it stays out of the way. DrawToBitmap still captures
                 // it.
@@ -86,7 +85,7 @@ namespace TMVFANMP
                 picker.TestStep(-2);
                 await Task.Delay(900);
                 Save(picker, "carselect_3");
-                Say($"car select: index {picker.Index} = {classes[picker.Index]}");
+                Say($"car select: index {picker.Index} = {cars[picker.Index]}");
                 picker.Close();
 
                 if (cards.Count > 0)

@@ -30,9 +30,9 @@ namespace TMVFANMP.Tests {
 
         [Fact]
         public void PlayerStatesRoundTripCappedAndDropTheCarOnANaNPosition() {
-            var s = RoundTrip(new PlayerState { Flags = PF.HasCar, Seq = 9, Scene = new string('s', 80), Car = "Axel\nX", Px = 1, Py = 2, Pz = 3, Rw = 1, Vz = -4, Hp = 50, MaxHp = 100 });
+            var s = RoundTrip(new PlayerState { Flags = PlayerFlags.HasCar, Seq = 9, Scene = new string('s', 80), Car = "Axel\nX", Px = 1, Py = 2, Pz = 3, Rw = 1, Vz = -4, Hp = 50, MaxHp = 100 });
             Assert.Equal((true, 9, 64, "Axel X", 1f, 3f, 1f, -4f, 50, 100), (s.HasCar, (int)s.Seq, s.Scene.Length, s.Car, s.Px, s.Pz, s.Rw, s.Vz, (int)s.Hp, (int)s.MaxHp));
-            Assert.False(RoundTrip(new PlayerState { Flags = PF.HasCar, Py = float.NaN }).HasCar);
+            Assert.False(RoundTrip(new PlayerState { Flags = PlayerFlags.HasCar, Py = float.NaN }).HasCar);
             Assert.Throws<EndOfStreamException>(() => PlayerState.Read(new BinaryReader(new MemoryStream(new byte[10]))));
             Assert.Equal(("", "ab "), (Proto.Cap(null, 3), Proto.Cap("ab\ncd", 3)));
         }
